@@ -19,7 +19,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             SubAgentRunningMode runningMode = SubAgentRunningMode.UnElevatedUserMode;
             if (agentDeets.Elevated)
             {
-                runningMode = agentDeets.SessionId == 0 ? SubAgentRunningMode.ElevatedServiceMode : SubAgentRunningMode.ElevatedUserMode;
+                runningMode = agentDeets.SessionId == 0 ? SubAgentRunningMode.ServiceMode : SubAgentRunningMode.ElevatedUserMode;
             }
 
             return runningMode;

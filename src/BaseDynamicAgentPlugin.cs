@@ -316,7 +316,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                 return;
             }
 
-            var persistentPlugin = agentPlugins as BaseRemoteManagementPlugin;
+            var persistentPlugin = agentPlugins as RemoteManagementAccessor;
             RemotePluginManager = persistentPlugin.GetPluginManagement(_PluginId);
             if (RemotePluginManager == null)
             {

@@ -13,7 +13,7 @@ using Torritix.UnifiedAgent.Common;
 using Torritix.UnifiedAgent.RemotePlugin.Common.PluginConditions;
 using Torritix.UnifiedAgent.RemotePlugin.Interfaces;
 using Microsoft.VisualStudio.Threading;
-using Microsoft.VisualStudio.Validation;
+using Microsoft;
 using Stateless;
 using System;
 

@@ -60,5 +60,15 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         /// <param name="interfaceType"></param>
         /// <returns></returns>
         ValueTask<List<PublishedPluginInfo>> GetPluginInfoByTypeAsync(string interfaceType);
+
+        /// <summary>
+        ///     Tells the remote manager that the subagent has subscribed and can receive events
+        /// </summary>
+        Task ReadyForEventsAsync();
+
+        /// <summary>
+        ///     Periodic ping from a registered subagent
+        /// </summary>
+        Task KeepAliveAsync();
     }
 }

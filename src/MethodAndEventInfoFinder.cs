@@ -15,7 +15,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         /// Returns methods on type (and its base classes) that implement implementingType or any
         /// interface it inherits; an empty result when implementingType is not an interface.
         /// </summary>
-        internal static IEnumerable<GetMethodsResult> GetAllMethods(System.Type type, System.Type implementingType)
+        internal static IEnumerable<GetMethodsResult> GetAllMethods(this System.Type type, System.Type implementingType)
         {
             if (!implementingType.IsInterface)
             {
@@ -39,7 +39,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         /// <summary>
         /// Event counterpart of GetAllMethods, with the same interface-only rule.
         /// </summary>
-        internal static IEnumerable<GetEventsResult> GetAllEvents(System.Type type, System.Type implementingType)
+        internal static IEnumerable<GetEventsResult> GetAllEvents(this System.Type type, System.Type implementingType)
         {
             if (!implementingType.IsInterface)
             {

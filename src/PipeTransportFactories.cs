@@ -13,22 +13,33 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
     /// Creates named-pipe transports for the unifying agent and for peers. Each transport gets its
     /// own TraceSource that writes to the given logger.
     /// </summary>
-    public class PipeTransportFactories : ITransportFactories
+    public class PipeTransportFactories : ITransportFactories, IClientTransportFactory
     {
         private readonly string _UnifyingAgentPipeName;
         private readonly IPipeSecuritySettings _PipeSecuritySettings;
+        private readonly string _UnelevatedPipeName;
+        private readonly IPipeSecuritySettings _UnelevatedPipeSecuritySettings;
+        private readonly bool _EnableRPCLogs;
         private readonly ILog _Logger;
 
-        public PipeTransportFactories(ILog logger, IPipeSecuritySettings pipeSecuritySettings,
-            string unifyingAgentPipeName)
+        /// <summary>
+        /// The elevated pipe and settings also serve the unifying-agent server and the peer pipes.
+        /// </summary>
+        public PipeTransportFactories(ILog logger, IPipeSecuritySettings elevatedPipeSettings, string elevatedPipeName,
+            IPipeSecuritySettings unelevatedPipeSettings, string unelevatedPipeName, bool enableRPCLogs)
         {
             Requires.NotNull(logger, nameof(logger));
-            Requires.NotNull(pipeSecuritySettings, nameof(pipeSecuritySettings));
-            Requires.NotNullOrEmpty(unifyingAgentPipeName, nameof(unifyingAgentPipeName));
+            Requires.NotNull(elevatedPipeSettings, nameof(elevatedPipeSettings));
+            Requires.NotNullOrEmpty(elevatedPipeName, nameof(elevatedPipeName));
+            Requires.NotNull(unelevatedPipeSettings, nameof(unelevatedPipeSettings));
+            Requires.NotNullOrEmpty(unelevatedPipeName, nameof(unelevatedPipeName));
 
             _Logger = logger; 
-            _PipeSecuritySettings = pipeSecuritySettings;
-            _UnifyingAgentPipeName = unifyingAgentPipeName;
+            _PipeSecuritySettings = elevatedPipeSettings;
+            _UnifyingAgentPipeName = elevatedPipeName;
+            _UnelevatedPipeSecuritySettings = unelevatedPipeSettings;
+            _UnelevatedPipeName = unelevatedPipeName;
+            _EnableRPCLogs = enableRPCLogs;
         }
 
         public IServerTransportStreamController CreateRPMMServerStreamProvider() =>
@@ -36,6 +47,10 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
 
         public IClientTransportStreamController CreateRPMClientStreamProvider() =>
             new PipeClient(_UnifyingAgentPipeName, _PipeSecuritySettings, CreateTraceSource("RPMClientStreamProvider"));
+
+        public IClientTransportStreamController CreateRPMClientStreamProvider(bool elevatedSecurity = true) =>
+            elevatedSecurity ? CreateRPMClientStreamProvider() :
+            new PipeClient(_UnelevatedPipeName, _UnelevatedPipeSecuritySettings, CreateTraceSource("RPMClientStreamProvider"));
 
         /// <summary>
         /// The server listens on the owner's own peer pipe name.
@@ -59,13 +74,13 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         }
 
         /// <summary>
-        /// In Debug log mode every level is traced. Otherwise only warnings and above are traced,
+        /// With RPC logs enabled or in Debug log mode every level is traced. Otherwise only warnings and above are traced,
         /// so tracing stays quiet.
         /// </summary>
         private TraceSource CreateTraceSource(string traceSourceName)
         {
             TraceSource ts;
-            if (SettingsHelper.Instance.LogMode == LogMode.Debug)
+            if (_EnableRPCLogs || SettingsHelper.Instance.LogMode == LogMode.Debug)
             {
                 ts = new TraceSource(traceSourceName, SourceLevels.All);
             }

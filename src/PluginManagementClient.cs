@@ -238,7 +238,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
 
             _waitForServerAvailability = false;
 
-            _rpcToUnifyingAgent = JsonRpcFactories.CreateManagementRpc(stream, _Logger, requestPluginHandleExceptions: false);
+            _rpcToUnifyingAgent = JsonRpcFactories.CreateManagementRpc(stream, _Logger);
             // Subscribed before StartListening so a drop right after the connection opens still
             // triggers the reconnect path.
             _rpcToUnifyingAgent.Disconnected += OnDisconnected;
@@ -582,7 +582,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             // RequestConnectToPeer.
             Verify.Operation(IsPeerConnected(pluginInfo.PublishingAgentInformation), "Peer is not connected!");
 
-            return await _PeerConnectionMngr.RetrieveInterfaceAsync(interfaceType, pluginInfo);
+            return _PeerConnectionMngr.RetrieveInterface(interfaceType, pluginInfo);
         }
 
         private void OnPeerConnected(object sender, AgentDeets peerDeets)

@@ -29,7 +29,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             // Redirection diagnostics go only to the agent log through the custom listener.
             _redirectionTraceSource = new TraceSource("DTHRedirectionTrace", SourceLevels.All);
             _redirectionTraceSource.Listeners.Clear();
-            _redirectionTraceSource.Listeners.Add(new CustomTraceListener(true, _log));
+            _redirectionTraceSource.Listeners.Add(new CustomTraceListener(_log));
         }
 
         /// <inheritdoc cref="IProcessValidationHelper.IsValidFilePath"/>

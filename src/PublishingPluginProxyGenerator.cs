@@ -370,7 +370,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                 // methods match, and only DuplicateNameException is caught below.
                 var customAttributeDatas =
                     methods.Single(method => (method.MethodInfo.Name == methodInfo.MethodInfo.Name || method.MethodInfo.Name == methodInfo.DeclaringType.FullName + "." + methodInfo.MethodInfo.Name) &&
-                                             method.MethodInfo.ParametersMatch(methodInfo.MethodInfo as MethodInfo)).MethodInfo.CustomAttributes.ToList();
+                                             MethodInfoComparer.ParametersMatch(method.MethodInfo, methodInfo.MethodInfo as MethodInfo)).MethodInfo.CustomAttributes.ToList();
 
                 var methodCreator = classBodyCreator.CreateMethod(fullMethodName, methodInfo.MethodInfo.ReturnType).HideBySignature();
 
@@ -582,7 +582,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             {
                 var customAttributeDatas =
                     eventInfos
-                        .Single(e => (e.EventInfo.Name == eventInfo.EventInfo.Name || e.EventInfo.Name == eventInfo.DeclaringType.FullName + "." + eventInfo.EventInfo.Name) && e.EventInfo.ParametersMatch(eventInfo.EventInfo as EventInfo)).EventInfo.CustomAttributes.ToList();
+                        .Single(e => (e.EventInfo.Name == eventInfo.EventInfo.Name || e.EventInfo.Name == eventInfo.DeclaringType.FullName + "." + eventInfo.EventInfo.Name) && EventInfoComparer.ParametersMatch(e.EventInfo, eventInfo.EventInfo as EventInfo)).EventInfo.CustomAttributes.ToList();
 
                 customAttributeDatas.AddRange(this._originalPlugin.GetType().CustomAttributes.Where(x =>
                     x.AttributeType == typeof(UnelevatedAccessAttribute) ||

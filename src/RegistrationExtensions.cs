@@ -15,10 +15,9 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         /// <returns>new registration id</returns>
         public static Guid RegKeyToGuidId(this string regKey)
         {
-            // Only the last backslash-separated segment is the id, so
-            // "Root\RPMRegistration\{guid}\" yields "{guid}". Forward slashes are trimmed from the
-            // end but not split on.
-            var possibleId = regKey.TrimEnd('\\', '/').Split('\\').Last();
+            // Only the last segment, separated by a backslash or a slash, is the id, so
+            // "Root\RPMRegistration\{guid}\" yields "{guid}".
+            var possibleId = regKey.TrimEnd('\\', '/').Split('\\', '/').Last();
             if (!Guid.TryParse(possibleId, out Guid registrationId))
             {
                 // Callers loading registrations catch this and drop the entry, so a non-Guid key
@@ -36,7 +35,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         {
             // Same segment rule as RegKeyToGuidId, but the result is returned without checking
             // that it parses as a Guid.
-            var possibleId = regKey.TrimEnd('\\', '/').Split('\\').Last();
+            var possibleId = regKey.TrimEnd('\\', '/').Split('\\', '/').Last();
             return possibleId;
         }
     }
