@@ -180,6 +180,11 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         {
             lock (_SyncLock)
             {
+                // A denied or dropped link has left the list and is not reported.
+                if (!_peerInstances.Contains(peerInstance))
+                {
+                    return;
+                }
                 peerInstance.IsPublished = true;
                 PeerConnectedEvent?.Invoke(this, peerInstance.PeerAgentDeets);
             }

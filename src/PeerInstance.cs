@@ -104,8 +104,8 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                     try
                     {
                         // Blocks a thread-pool thread until our outgoing registration finishes. If
-                        // it failed, that task has already disposed _Rpc, but Wait does not throw,
-                        // because the task caught its exception.
+                        // it failed, that task has already disposed _Rpc and the link has left the
+                        // manager's list, so the manager does not report it.
                         _registrationTask.Wait();
                         _registrationTask = null;
                         _Logger.Verbose("PeerInstance Id: " + InstanceId+" : Full registration completed!");
