@@ -265,8 +265,8 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         /// </summary>
         private void RunningOnEntry()
         {
-            SetOnStartPluginTrigger();
             _PluginUnavailable = false;
+            SetOnStartPluginTrigger();
             _Log?.Trace("RunningOnEntry - Letting everyone know about PluginConditionChangeHandler state change");
             PluginConditionChangeHandler?.Invoke(this, EventArgs.Empty);
         }

@@ -605,11 +605,10 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
 
         private void RunningOnEntry()
         {
-            SetOnStartPluginTrigger();
             // This opens the gate for ThrowIfPluginUnavailable and CurrentConditionAsync before
-            // subscribers are told, so a handler that queries the condition sees the plugin
-            // available.
+            // OnStartPlugin returns and subscribers are told, so they see the plugin available.
             _PluginUnavailable = false;
+            SetOnStartPluginTrigger();
             _Log?.Trace("RunningOnEntry - Letting everyone know about PluginConditionChangeHandler state change");
             PluginConditionChangeHandler?.Invoke(this, EventArgs.Empty);
         }

@@ -99,8 +99,13 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
                 pluginId.ToString("B"), typeof(TestAgent).Assembly.Location);
         }
 
+        /// <summary>
+        /// The dynamic plugin resolver Start registered with the host; null before Start.
+        /// </summary>
+        public DynamicPluginGenerator Generator { get; private set; }
+
         protected override DynamicPluginGenerator CreateDynamicPluginGenerator() =>
-            new DynamicPluginGenerator(Host, PluginManagement);
+            Generator = new DynamicPluginGenerator(Host, PluginManagement);
 
         protected override void Dispose(bool disposing)
         {

@@ -22,11 +22,15 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 
         /// <summary>
         /// An assembly that can be saved as fileName into directory. Its types are loaded from the
-        /// saved image, each class into its own load context.
+        /// saved image, each class into its own load context. Its simple name gets the file's
+        /// extension, so it differs from an assembly it references (in a load context a reference
+        /// bearing the assembly's own name resolves to itself).
         /// </summary>
         public static IAssemblyCreator CreateAndSaveWithSymbolsAssemblyCreator(string assemblyName, string fileName, string directory)
         {
-            return new DynamicAssemblyCreator(new PersistedAssemblyBuilder(new AssemblyName(assemblyName), typeof(object).Assembly), fileName, directory);
+            var name = new AssemblyName(assemblyName);
+            name.Name += Path.GetExtension(fileName);
+            return new DynamicAssemblyCreator(new PersistedAssemblyBuilder(name, typeof(object).Assembly), fileName, directory);
         }
     }
 
