@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -36,13 +35,9 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 
     internal sealed class DynamicAssemblyCreator : IAssemblyCreator
     {
-        private const string IgnoresAccessChecksToAttributeName = "System.Runtime.CompilerServices.IgnoresAccessChecksToAttribute";
-
         private readonly AssemblyBuilder _AssemblyBuilder;
         private readonly string _FileName;
         private readonly string _Directory;
-        private readonly HashSet<string> _AccessedAssemblies = new HashSet<string>();
-        private ConstructorInfo _IgnoresAccessChecksToConstructor;
         private byte[] _Image;
 
         internal DynamicAssemblyCreator(AssemblyBuilder assemblyBuilder, string fileName, string directory)
@@ -66,7 +61,7 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
             {
                 throw new InvalidOperationException($"The assembly {_AssemblyBuilder.GetName().Name} was not created to be saved");
             }
-            File.WriteAllBytes(Path.Combine(_Directory, string.IsNullOrEmpty(fileName) ? _FileName : fileName), GetImage());
+            File.WriteAllBytes(Path.Combine(_Directory, _FileName), GetImage());
         }
 
         /// <summary>
@@ -85,45 +80,6 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
         }
 
         /// <summary>
-        /// Lets the generated code use a non-public member of another assembly, by marking this
-        /// assembly with IgnoresAccessChecksTo that assembly. Must be called before the type that
-        /// uses the member is created.
-        /// </summary>
-        internal void AllowAccessTo(MethodBase member)
-        {
-            var assembly = member.DeclaringType.Assembly;
-            if (assembly == _AssemblyBuilder || (member.IsPublic && member.DeclaringType.IsVisible) || !_AccessedAssemblies.Add(assembly.GetName().Name))
-            {
-                return;
-            }
-            _IgnoresAccessChecksToConstructor ??= DefineIgnoresAccessChecksToAttribute();
-            // A saved assembly gets the attribute when its image is made: PersistedAssemblyBuilder
-            // writes assembly attributes whose constructor is its own with a null token.
-            if (_AssemblyBuilder is not PersistedAssemblyBuilder)
-            {
-                _AssemblyBuilder.SetCustomAttribute(new CustomAttributeBuilder(_IgnoresAccessChecksToConstructor, new object[] { assembly.GetName().Name }));
-            }
-        }
-
-        private ConstructorInfo DefineIgnoresAccessChecksToAttribute()
-        {
-            // The runtime honours this attribute by name; it is not part of the framework.
-            var typeBuilder = Module.DefineType(IgnoresAccessChecksToAttributeName, TypeAttributes.NotPublic | TypeAttributes.Sealed, typeof(Attribute));
-            var usage = typeof(AttributeUsageAttribute);
-            typeBuilder.SetCustomAttribute(new CustomAttributeBuilder(usage.GetConstructor(new[] { typeof(AttributeTargets) }), new object[] { AttributeTargets.Assembly },
-                new[] { usage.GetProperty(nameof(AttributeUsageAttribute.AllowMultiple)) }, new object[] { true }));
-            var constructor = typeBuilder.DefineConstructor(MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
-                CallingConventions.Standard, new[] { typeof(string) });
-            constructor.DefineParameter(1, ParameterAttributes.None, "assemblyName");
-            var il = constructor.GetILGenerator();
-            il.Emit(OpCodes.Ldarg_0);
-            il.Emit(OpCodes.Call, typeof(Attribute).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes));
-            il.Emit(OpCodes.Ret);
-            var createdType = typeBuilder.CreateType();
-            return createdType is TypeBuilder ? constructor : createdType.GetConstructor(new[] { typeof(string) });
-        }
-
-        /// <summary>
         /// The saved assembly, with its portable PDB embedded.
         /// </summary>
         private byte[] GetImage()
@@ -131,14 +87,6 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
             if (_Image == null)
             {
                 var metadata = ((PersistedAssemblyBuilder)_AssemblyBuilder).GenerateMetadata(out var ilStream, out var fieldData, out var pdbMetadata);
-                foreach (var assemblyName in _AccessedAssemblies)
-                {
-                    var value = new BlobBuilder();
-                    value.WriteUInt16(1);
-                    value.WriteSerializedString(assemblyName);
-                    value.WriteUInt16(0);
-                    metadata.AddCustomAttribute(EntityHandle.AssemblyDefinition, MetadataTokens.MethodDefinitionHandle(_IgnoresAccessChecksToConstructor.MetadataToken), metadata.GetOrAddBlob(value));
-                }
                 var pdb = new PortablePdbBuilder(pdbMetadata, metadata.GetRowCounts(), default);
                 var pdbBlob = new BlobBuilder();
                 var pdbId = pdb.Serialize(pdbBlob);

@@ -6,16 +6,21 @@ using System.Reflection.Emit;
 
 namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 {
-    internal sealed class ClassAttributeCreator : IClassAttributeCreator
+    /// <summary>
+    /// An attribute of the class being built or of one of its methods.
+    /// </summary>
+    internal sealed class AttributeCreator : IClassAttributeCreator, IMethodAttributeCreator
     {
         private readonly ClassBodyCreator _Class;
+        private readonly MethodCreator _Method;
         private readonly Type _AttributeType;
         private readonly List<object> _Arguments = new List<object>();
         private readonly List<KeyValuePair<string, object>> _Properties = new List<KeyValuePair<string, object>>();
 
-        internal ClassAttributeCreator(ClassBodyCreator classBodyCreator, Type attributeType)
+        internal AttributeCreator(ClassBodyCreator classBodyCreator, MethodCreator methodCreator, Type attributeType)
         {
             _Class = classBodyCreator;
+            _Method = methodCreator;
             _AttributeType = attributeType;
         }
 
@@ -25,40 +30,27 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
             return this;
         }
 
+        IMethodAttributeCreator IMethodAttributeCreator.AddConstructorParameter(object value)
+        {
+            AddConstructorParameter(value);
+            return this;
+        }
+
         public IClassAttributeCreator AddProperty(string propertyName, object value)
         {
             _Properties.Add(new KeyValuePair<string, object>(propertyName, value));
             return this;
         }
 
-        public IClassBodyCreator Produce()
+        IClassBodyCreator IClassAttributeCreator.Produce()
         {
             _Class.TypeBuilder.SetCustomAttribute(AttributeBuilder.Create(_AttributeType, _Arguments, _Properties));
             return _Class;
         }
-    }
 
-    internal sealed class MethodAttributeCreator : IMethodAttributeCreator
-    {
-        private readonly MethodCreator _Method;
-        private readonly Type _AttributeType;
-        private readonly List<object> _Arguments = new List<object>();
-
-        internal MethodAttributeCreator(MethodCreator methodCreator, Type attributeType)
+        IMethodCreator IMethodAttributeCreator.Produce()
         {
-            _Method = methodCreator;
-            _AttributeType = attributeType;
-        }
-
-        public IMethodAttributeCreator AddConstructorParameter(object value)
-        {
-            _Arguments.Add(value);
-            return this;
-        }
-
-        public IMethodCreator Produce()
-        {
-            _Method.AddCustomAttribute(AttributeBuilder.Create(_AttributeType, _Arguments, Array.Empty<KeyValuePair<string, object>>()));
+            _Method.AddCustomAttribute(AttributeBuilder.Create(_AttributeType, _Arguments, _Properties));
             return _Method;
         }
     }

@@ -69,24 +69,22 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 
     internal sealed class ClassBodyCreator : IClassBodyCreator
     {
-        private readonly TypeBuilder _TypeBuilder;
         private readonly Dictionary<string, FieldBuilder> _Fields = new Dictionary<string, FieldBuilder>();
         private readonly Dictionary<string, MethodInfo> _Methods = new Dictionary<string, MethodInfo>();
-        private readonly HashSet<string> _Constructors = new HashSet<string>();
         private readonly List<TypeBuilder> _HelperTypes = new List<TypeBuilder>();
 
         internal ClassBodyCreator(DynamicAssemblyCreator assembly, TypeBuilder typeBuilder)
         {
             Assembly = assembly;
-            _TypeBuilder = typeBuilder;
+            TypeBuilder = typeBuilder;
         }
 
         internal DynamicAssemblyCreator Assembly { get; }
-        internal TypeBuilder TypeBuilder => _TypeBuilder;
+        internal TypeBuilder TypeBuilder { get; }
 
         public IClassAttributeCreator AddClassAttribute<TAttribute>() where TAttribute : Attribute
         {
-            return new ClassAttributeCreator(this, typeof(TAttribute));
+            return new AttributeCreator(this, null, typeof(TAttribute));
         }
 
         public IFieldCreator CreateField(Type fieldType, string fieldName)
@@ -111,7 +109,7 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 
         public Type Produce()
         {
-            var createdType = _TypeBuilder.CreateType();
+            var createdType = TypeBuilder.CreateType();
             foreach (var helperType in _HelperTypes)
             {
                 helperType.CreateType();
@@ -122,25 +120,21 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
         internal FieldBuilder DefineField(string name, Type type, FieldAttributes attributes)
         {
             ThrowIfDuplicate(name);
-            return _Fields[name] = _TypeBuilder.DefineField(name, type, attributes);
+            return _Fields[name] = TypeBuilder.DefineField(name, type, attributes);
         }
 
         internal MethodBuilder DefineMethod(string name, MethodAttributes attributes, Type returnType, Type[] parameterTypes)
         {
             var signature = Signature(name, parameterTypes);
             ThrowIfDuplicate(null, signature);
-            var method = _TypeBuilder.DefineMethod(name, attributes, returnType, parameterTypes);
+            var method = TypeBuilder.DefineMethod(name, attributes, returnType, parameterTypes);
             _Methods[signature] = method;
             return method;
         }
 
         internal ConstructorBuilder DefineConstructor(MethodAttributes attributes, Type[] parameterTypes)
         {
-            if (!_Constructors.Add(Signature(ConstructorInfo.ConstructorName, parameterTypes)))
-            {
-                throw new DuplicateNameException($"{_TypeBuilder.FullName} already has a constructor taking ({string.Join<Type>(", ", parameterTypes)})");
-            }
-            return _TypeBuilder.DefineConstructor(attributes | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, CallingConventions.Standard, parameterTypes);
+            return TypeBuilder.DefineConstructor(attributes | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, CallingConventions.Standard, parameterTypes);
         }
 
         /// <summary>
@@ -151,12 +145,12 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
         {
             if (fieldName != null && _Fields.ContainsKey(fieldName))
             {
-                throw new DuplicateNameException($"{_TypeBuilder.FullName} already has a field named {fieldName}");
+                throw new DuplicateNameException($"{TypeBuilder.FullName} already has a field named {fieldName}");
             }
             var duplicate = methodSignatures.FirstOrDefault(_Methods.ContainsKey);
             if (duplicate != null)
             {
-                throw new DuplicateNameException($"{_TypeBuilder.FullName} already has a method {duplicate}");
+                throw new DuplicateNameException($"{TypeBuilder.FullName} already has a method {duplicate}");
             }
         }
 
@@ -167,20 +161,20 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 
         internal FieldBuilder GetField(string name)
         {
-            return _Fields.TryGetValue(name, out var field) ? field : throw new MissingFieldException(_TypeBuilder.FullName, name);
+            return _Fields.TryGetValue(name, out var field) ? field : throw new MissingFieldException(TypeBuilder.FullName, name);
         }
 
         /// <summary>
-        /// Finds an instance method of this class (when type is null) or of type and its base
-        /// classes, including their private methods.
+        /// Finds an instance method of this class or of its base classes, including their private
+        /// methods.
         /// </summary>
-        internal MethodInfo FindMethod(Type type, string name, BindingFlags bindingFlags, Type[] parameterTypes)
+        internal MethodInfo FindMethod(string name, BindingFlags bindingFlags, Type[] parameterTypes)
         {
-            if (type == null && _Methods.TryGetValue(Signature(name, parameterTypes), out var ownMethod))
+            if (_Methods.TryGetValue(Signature(name, parameterTypes), out var ownMethod))
             {
                 return ownMethod;
             }
-            for (var searchedType = type ?? _TypeBuilder.BaseType; searchedType != null; searchedType = searchedType.BaseType)
+            for (var searchedType = TypeBuilder.BaseType; searchedType != null; searchedType = searchedType.BaseType)
             {
                 var method = searchedType.GetMethod(name, bindingFlags | BindingFlags.DeclaredOnly, null, parameterTypes, null);
                 if (method != null)
@@ -188,7 +182,7 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
                     return method;
                 }
             }
-            throw new MissingMethodException(type?.FullName ?? _TypeBuilder.FullName, name);
+            throw new MissingMethodException(TypeBuilder.FullName, name);
         }
 
         /// <summary>
@@ -196,7 +190,7 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
         /// </summary>
         internal TypeBuilder DefineHelperType(string name)
         {
-            var helperType = Assembly.Module.DefineType(_TypeBuilder.FullName + "_" + name + _HelperTypes.Count, TypeAttributes.NotPublic | TypeAttributes.Sealed | TypeAttributes.Class);
+            var helperType = Assembly.Module.DefineType(TypeBuilder.FullName + "_" + name + _HelperTypes.Count, TypeAttributes.NotPublic | TypeAttributes.Sealed | TypeAttributes.Class);
             _HelperTypes.Add(helperType);
             return helperType;
         }

@@ -11,9 +11,9 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
         IClassCreator CreateClass(string className);
 
         /// <summary>
-        /// Writes the assembly into the directory it was created with, under the given file name,
-        /// or under the file name it was created with when the given one is empty. Throws
-        /// InvalidOperationException when the assembly was not created to be saved.
+        /// Writes the assembly into the directory it was created with, under the file name it was
+        /// created with; the given file name is not used. Throws InvalidOperationException when
+        /// the assembly was not created to be saved.
         /// </summary>
         void Save(string fileName);
     }
@@ -132,8 +132,8 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
         ICallCreator CallConstructor(Type type);
 
         /// <summary>
-        /// Calls an instance method of this class or of the given type by name. A null type looks
-        /// in this class and then in its base classes.
+        /// Calls an instance method of this class, or of its base classes, by name. The type is
+        /// not used.
         /// </summary>
         ICallCreator CallMethod(Type type, string methodName);
 
@@ -173,7 +173,7 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
         ICallCreator AddMethodParameterFromParameter(Type parameterType, string parameterName);
 
         /// <summary>
-        /// Passes a constant: a string, bool, int or null.
+        /// Passes a constant: a string or null.
         /// </summary>
         ICallCreator AddMethodParameterFromObject<T>(T value);
 

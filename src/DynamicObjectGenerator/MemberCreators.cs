@@ -6,8 +6,21 @@ using System.Reflection.Emit;
 
 namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 {
-    internal sealed record ParameterDefinition(Type Type, string Name, ParameterAttributes Attributes, object DefaultValue)
+    internal sealed class ParameterDefinition
     {
+        internal ParameterDefinition(Type type, string name, ParameterAttributes attributes, object defaultValue)
+        {
+            Type = type;
+            Name = name;
+            Attributes = attributes;
+            DefaultValue = defaultValue;
+        }
+
+        internal Type Type { get; }
+        internal string Name { get; }
+        internal ParameterAttributes Attributes { get; }
+        internal object DefaultValue { get; }
+
         internal static void DefineAll(IReadOnlyList<ParameterDefinition> parameters, Func<int, ParameterAttributes, string, ParameterBuilder> defineParameter)
         {
             for (var i = 0; i < parameters.Count; i++)
@@ -206,7 +219,7 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 
         public IMethodAttributeCreator AddMethodAttribute(Type attributeType)
         {
-            return new MethodAttributeCreator(this, attributeType);
+            return new AttributeCreator(null, this, attributeType);
         }
 
         internal void AddCustomAttribute(CustomAttributeBuilder attribute)

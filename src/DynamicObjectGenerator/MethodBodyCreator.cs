@@ -181,13 +181,12 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
             {
                 case CallKind.Constructor:
                     var constructor = _Type.GetConstructor(_BindingFlags, null, argumentTypes, null) ?? throw new MissingMethodException(_Type.FullName, ConstructorInfo.ConstructorName);
-                    _Body.Class.Assembly.AllowAccessTo(constructor);
                     IL.Emit(OpCodes.Ldarg_0);
                     EmitArguments();
                     IL.Emit(OpCodes.Call, constructor);
                     break;
                 case CallKind.Method:
-                    var method = _Body.Class.FindMethod(_Type, _MethodName, _BindingFlags, argumentTypes);
+                    var method = _Body.Class.FindMethod(_MethodName, _BindingFlags, argumentTypes);
                     IL.Emit(OpCodes.Ldarg_0);
                     EmitArguments();
                     EmitCall(method);
@@ -204,7 +203,6 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 
         private void EmitCall(MethodInfo method)
         {
-            _Body.Class.Assembly.AllowAccessTo(method);
             IL.Emit(method.IsStatic ? OpCodes.Call : OpCodes.Callvirt, method);
             _Body.SetValueOnStack(method.ReturnType);
         }
@@ -315,12 +313,6 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
                     break;
                 case string text:
                     IL.Emit(OpCodes.Ldstr, text);
-                    break;
-                case bool flag:
-                    IL.Emit(flag ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
-                    break;
-                case int number:
-                    IL.Emit(OpCodes.Ldc_I4, number);
                     break;
                 default:
                     throw new NotSupportedException($"A constant of type {value.GetType()} cannot be passed");
