@@ -1,6 +1,6 @@
 // Stand-in for the agent framework's named-pipe client transport: NamedPipeClientStream (on
-// Unix a Unix domain socket). The security settings are held but not applied: server
-// validation is Windows-only.
+// Unix a Unix domain socket). The security settings are not applied: server validation is
+// Windows-only.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -15,7 +15,6 @@ namespace Torritix.RPC.Transport
     public class PipeClient : IClientTransportStreamController
     {
         private readonly string _PipeName;
-        private readonly IPipeSecuritySettings _PipeSecuritySettings;
         private readonly TraceSource _TraceSource;
 
         public PipeClient(string pipeName, IPipeSecuritySettings pipeSecuritySettings, TraceSource traceSource)
@@ -25,7 +24,6 @@ namespace Torritix.RPC.Transport
             Requires.NotNull(traceSource, nameof(traceSource));
 
             _PipeName = pipeName;
-            _PipeSecuritySettings = pipeSecuritySettings;
             _TraceSource = traceSource;
         }
 

@@ -1,6 +1,6 @@
-// Stand-in for the agent framework's pipe security settings: holds the signing verifier, pipe
-// ACL and caller validation rule without applying them, as pipe ACLs and caller validation are
-// Windows-only.
+// Stand-in for the agent framework's pipe security settings: takes the signing verifier, pipe
+// ACL and caller validation rule but neither keeps nor applies them, as pipe ACLs and caller
+// validation are Windows-only.
 using System.IO.Pipes;
 using Microsoft;
 using Torritix.Client.Framework.Security;
@@ -9,21 +9,11 @@ namespace Torritix.RPC.Transport.Security
 {
     public class PipeSecuritySettings : IPipeSecuritySettings
     {
-        private readonly PeAuthenticodeVerifier _SigningVerifier;
-        private readonly PipeSecurity _PipeSecurity;
-        private readonly NamedPipeTransportSecurity _ProcessValidationRuleType;
-        private readonly ProcessContext _ValidationContext;
-
         public PipeSecuritySettings(PeAuthenticodeVerifier signingVerifier, PipeSecurity pipeSecurity,
             NamedPipeTransportSecurity processValidationRuleType, ProcessContext validationContext)
         {
             Requires.NotNull(signingVerifier, nameof(signingVerifier));
             Requires.NotNull(validationContext, nameof(validationContext));
-
-            _SigningVerifier = signingVerifier;
-            _PipeSecurity = pipeSecurity;
-            _ProcessValidationRuleType = processValidationRuleType;
-            _ValidationContext = validationContext;
         }
 
         // The stand-in pipes apply no ACL, so there is no pipe security to build, on Windows or

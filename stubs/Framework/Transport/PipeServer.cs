@@ -1,6 +1,6 @@
 // Stand-in for the agent framework's named-pipe server transport: System.IO.Pipes server
 // instances accepted in a loop (on Unix each pipe is a Unix domain socket). The security
-// settings are held but not applied: pipe ACLs and caller validation are Windows-only.
+// settings are not applied: pipe ACLs and caller validation are Windows-only.
 using System;
 using System.Diagnostics;
 using System.IO.Pipes;
@@ -14,7 +14,6 @@ namespace Torritix.RPC.Transport
     public class PipeServer : IServerTransportStreamController
     {
         private readonly string _PipeName;
-        private readonly IPipeSecuritySettings _PipeSecuritySettings;
         private readonly TraceSource _TraceSource;
         private readonly int _MaxInstances;
         private readonly object _SyncLock = new object();
@@ -32,7 +31,6 @@ namespace Torritix.RPC.Transport
             Requires.NotNull(traceSource, nameof(traceSource));
 
             _PipeName = pipeName;
-            _PipeSecuritySettings = pipeSecuritySettings;
             _TraceSource = traceSource;
             _MaxInstances = maxInstances;
         }
