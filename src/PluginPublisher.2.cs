@@ -361,6 +361,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                 if (!pluginsOfTypeT.Any())
                     return;
 
+                pluginsOfTypeT = (from p in pluginsOfTypeT where p.GetType().Assembly.IsDynamic == false select p).ToList();
                 pluginsOfTypeT.ForEach(x => { _ = PublishFoundPluginAsync(x); }) ;
 
             }
