@@ -132,11 +132,6 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
             return method;
         }
 
-        internal ConstructorBuilder DefineConstructor(MethodAttributes attributes, Type[] parameterTypes)
-        {
-            return TypeBuilder.DefineConstructor(attributes | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, CallingConventions.Standard, parameterTypes);
-        }
-
         /// <summary>
         /// Throws DuplicateNameException when the field name or one of the method signatures is
         /// taken.

@@ -153,7 +153,7 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 
         public IMethodBodyCreator Produce()
         {
-            var constructor = _Class.DefineConstructor(_Attributes, _Parameters.Select(p => p.Type).ToArray());
+            var constructor = _Class.TypeBuilder.DefineConstructor(_Attributes | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, CallingConventions.Standard, _Parameters.Select(p => p.Type).ToArray());
             ParameterDefinition.DefineAll(_Parameters, constructor.DefineParameter);
             return new MethodBodyCreator(_Class, constructor.GetILGenerator(), "Constructor", typeof(void), _Parameters);
         }

@@ -32,7 +32,7 @@ namespace Torritix.UnifiedAgent.DynamicObjectGenerator
 
         public ICallCreator CallMethod(Type type, string methodName)
         {
-            return new CallCreator(this, CallKind.Method, type, null, methodName, null);
+            return new CallCreator(this, CallKind.Method, null, null, methodName, null);
         }
 
         public ICallCreator CallMethodOnField(string fieldName, string methodName)
