@@ -127,7 +127,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                   from a in AppDomain.CurrentDomain.GetAssemblies()
                   where !a.IsDynamic
                   from t in a.GetExportedTypes()
-                  where t.FullName.StartsWith(resultType.TypeName, StringComparison.InvariantCultureIgnoreCase)
+                  where t.FullName.Equals($"{resultType.TypeName}`{Generics.Count}", StringComparison.InvariantCultureIgnoreCase)
                   select t;
 
                 Type match = result.FirstOrDefault();
@@ -235,11 +235,10 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
 
         public bool Equals(BaseType other)
         {
-            return (other is null || !string.IsNullOrEmpty(other.TypeName))
-                   && (!other.TypeName.Equals(TypeName) || !string.IsNullOrEmpty(other.AssemblyName))
-                   && other.TypeName.Equals(AssemblyName)
-                   && other.Generics.Count > 0
-                   && other.Generics.Equals(Generics);
+            return !(other is null)
+                   && string.Equals(other.TypeName, TypeName)
+                   && string.Equals(other.AssemblyName, AssemblyName)
+                   && other.Generics.SequenceEqual(Generics);
         }
     }
 }

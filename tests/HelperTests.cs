@@ -46,10 +46,14 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
 
             Assert.Equal(typeof(List<AgentDeets>), binder.BindToType("OldAssembly", typeName));
             Assert.Null(binder.BindToType("OldAssembly", "No.Such.Type"));
+            var parsed = BaseType.TryParse(typeName + ", OldAssembly", new TestLog());
+            Assert.True(parsed.Equals(BaseType.TryParse(typeName + ", OldAssembly", new TestLog())));
+            Assert.False(parsed.Equals(BaseType.TryParse(typeName + ", NewAssembly", new TestLog())));
+            Assert.False(parsed.Equals(null));
         }
 
         [Theory]
-        [InlineData("2.1.5.1", "2.3.0.0", VersionComparionOption.Major, -1)]
+        [InlineData("2.1.5.1", "2.3.0.0", VersionComparionOption.Major, 0)]
         [InlineData("2.3.5.1", "2.3.0.0", VersionComparionOption.Minor, 0)]
         [InlineData("2.3.5.1", "2.3.0.0", VersionComparionOption.Build, 1)]
         [InlineData("2.3.5.1", "2.3.5.2", VersionComparionOption.Patch, -1)]

@@ -24,9 +24,8 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Helpers
             Verify.Operation(otherVersion.Minor >= 0, $"Invalid Inputs version: {version.Major}.{version.Minor}.{version.Build}.{version.Revision}, otherVersion: {otherVersion.Major}.{otherVersion.Minor}.{otherVersion.Build}.{otherVersion.Revision}");
             switch (versionComparionOption)
             {
-                // Major falls through to Minor, so both compare Major and Minor. For example, 2.1
-                // against 2.3 gives -1, not 0.
                 case VersionComparionOption.Major:
+                    return version.Major.CompareTo(otherVersion.Major);
                 case VersionComparionOption.Minor:
                     return new Version(version.Major, version.Minor).CompareTo(new Version(otherVersion.Major, otherVersion.Minor));
                 case VersionComparionOption.Build:
