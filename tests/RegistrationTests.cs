@@ -52,6 +52,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
             Assert.True(registrations.GetPluginExecutablePath(agent, plugin, out var assembly));
             Assert.Equal(Path.Combine(_Folder, "plugin.dll"), assembly);
             Assert.False(registrations.GetAgentExecutablePath(missingExecutable, out _));
+            Assert.False(registrations.GetAgentExecutablePath(Guid.NewGuid(), out _));
             var values = _Registry.GetEnumeratedValues(AgentKey(agent) + @"\PublishingAssemblies", ExceptionCheckBehavior.LogTraceAndSuppress, null);
             Assert.Equal(new[] { plugin.ToString("B") }, values.Keys);
         }

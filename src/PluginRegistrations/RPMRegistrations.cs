@@ -80,7 +80,14 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.PluginRegistrations
             // agentRegistration doesn't exists in the exisiting plugin info
             // Load the agent registry information
             // From the registry and add it to plugin info
-            agentRegistration = LoadAgentRegistrationInfo(agentId.ToString("B"));
+            try
+            {
+                agentRegistration = LoadAgentRegistrationInfo(agentId.ToString("B"));
+            }
+            catch (InvalidOperationException)
+            {
+                // No PublishingAssemblies values: the agent is not registered.
+            }
             if (agentRegistration != null)
             {
                 _Log?.Info($"{nameof(GetAgentExecutablePath)} - Found agent {agentId} new RPM registration.");
@@ -98,9 +105,8 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.PluginRegistrations
             {
                 _Log?.Info($"{nameof(GetAgentExecutablePath)} - Agent {agentId} RPM registration was not found.");
             }
-            // Unlike the cached branch, a newly loaded agent with an empty executable path still
-            // returns true here.
-            return agentRegistration != null;
+            // As in the cached branch, an empty executable path counts as not found.
+            return !string.IsNullOrWhiteSpace(agentExecutablePath);
         }
 
         /// <inheritdoc cref="IRPMRegistrations.GetPluginExecutablePath(Guid, Guid, out string)"/>
@@ -121,7 +127,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.PluginRegistrations
                 agentRegistration = _Registrations.FirstOrDefault(ri => ri.RegistrationId == agentId);
             }
             // should prove it has no stale publishing assemblies
-            if (agentRegistration.PublishingAssemblies.TryGetValue(pluginId, out registrationExecutablePath))
+            if (agentRegistration != null && agentRegistration.PublishingAssemblies.TryGetValue(pluginId, out registrationExecutablePath))
             {
                 _Log.Trace($"{nameof(GetPluginExecutablePath)} - Plugin {pluginId} RPM registration was found in {agentId}.");
                 pluginExecutablePath = registrationExecutablePath;
@@ -133,7 +139,15 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.PluginRegistrations
             // pluginId was not found in any of the publishing assemblies
             // we need to search the agent registry keys for the new assemblies
             // if we don't find the pluginId in the registry, then it really doesn't exist
-            loadedAgentRegistration = LoadAgentRegistrationInfo(agentId.ToString("B"));
+            try
+            {
+                loadedAgentRegistration = LoadAgentRegistrationInfo(agentId.ToString("B"));
+            }
+            catch (InvalidOperationException)
+            {
+                // No PublishingAssemblies values left for the agent.
+                return false;
+            }
             if (loadedAgentRegistration == null)
             {
                 return false;
@@ -146,9 +160,9 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.PluginRegistrations
             }
             lock (_RegistrationsSyncLock)
             {
-                // Replace matches the exact earlier instance. If a reload swapped the list in the
-                // meantime, that instance is gone and Replace throws.
-                _Registrations = _Registrations.Replace(agentRegistration, loadedAgentRegistration);
+                // The agent's current entry, which a reload may have swapped in the meantime,
+                // gives way to the loaded one.
+                _Registrations = _Registrations.RemoveAll(ri => ri.RegistrationId == agentId).Add(loadedAgentRegistration);
             }
             pluginExecutablePath = registrationExecutablePath;
             return true;
