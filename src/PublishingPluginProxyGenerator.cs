@@ -119,6 +119,14 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
 
             lock (this._synLock)
             {
+                // Another call made this agent's proxy in the meantime: this one is unwired and
+                // that one handed out.
+                if (this._agentToInstanceDict.TryGetValue(askingAgentDeets, out var existingProxy))
+                {
+                    this.DisposeInstance(instance as BasePublishingPluginProxy);
+                    return existingProxy;
+                }
+
                 // A cast that fails yields null here, so the cached entry is only usable if the
                 // generated type derives from BasePublishingPluginProxy. SetupClassAndInheritance
                 // makes it do so.
@@ -215,12 +223,12 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         /// <returns></returns>
         private IAssemblyCreator SetupAssemblyCreator()
         {
-            // Saving writes the assembly, with symbols, under the plugin assembly name plus ".dny"
-            // into AssemblySaveDirectory.
+            // Saving writes the assembly, with symbols, under the proxy assembly name (the plugin
+            // assembly name with its Guid) plus ".dny" into AssemblySaveDirectory.
             if (this.ShouldSaveAssembly)
             {
                 this._log?.Info($"{nameof(PublishingPluginProxyGenerator)}->{nameof(this.SetupAssemblyCreator)} - Creating assembly that can be saved");
-                return AssemblyCreator.CreateAndSaveWithSymbolsAssemblyCreator(this._proxyAssemblyName, this.PluginInfo.AssemblyName + SavedAssemblyExtension, this.AssemblySaveDirectory);
+                return AssemblyCreator.CreateAndSaveWithSymbolsAssemblyCreator(this._proxyAssemblyName, this._proxyAssemblyName + SavedAssemblyExtension, this.AssemblySaveDirectory);
             }
 
             this._log?.Trace($"{nameof(PublishingPluginProxyGenerator)}->{nameof(this.SetupAssemblyCreator)} - Creating assembly that cannot be saved");
@@ -633,19 +641,16 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             {
                 foreach (var eventInfo in eventInfos)
                 {
-                    // remove all the inbound handlers for the event
-                    var foundEventInfo = realObjectField.GetType().GetEvent(eventInfo.Name);
-                    if (realObjectField.GetType().GetField(foundEventInfo.Name, BindingFlags.Instance | BindingFlags.NonPublic)
-                            .GetValue(realObjectField) is MulticastDelegate del)
+                    // remove the inbound handlers WireUpEvents made for the event: a forwarding
+                    // method named <published interface>_<event> bound to this proxy
+                    foreach (var handler in this._implementingInterfaceTypes
+                                 .Select(type => this._proxyType.GetMethod(type.Name + '_' + eventInfo.Name, BindingFlags.Instance | BindingFlags.NonPublic))
+                                 .Where(method => method != null)
+                                 .Select(method => Delegate.CreateDelegate(eventInfo.EventHandlerType!, instance, method, false))
+                                 .Where(created => created != null))
                     {
-                        foreach (var handler in del.GetInvocationList())
-                        {
-                            if (handler.Target == instance)
-                            {
-                                eventInfo.RemoveEventHandler(realObjectField, handler);
-                                this._log?.Trace($"{nameof(PublishingPluginProxyGenerator)}->{nameof(this.UnWireEvents)} - unwired the event {eventInfo.Name}");
-                            }
-                        }
+                        eventInfo.RemoveEventHandler(realObjectField, handler);
+                        this._log?.Trace($"{nameof(PublishingPluginProxyGenerator)}->{nameof(this.UnWireEvents)} - unwired the event {eventInfo.Name}");
                     }
                 }
             }

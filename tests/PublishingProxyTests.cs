@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
 using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
 using Torritix.UnifiedAgent.RemotePlugin.Interfaces;
 using Xunit;
@@ -50,6 +53,13 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
 
         [ContextSwitch]
         public string Impersonated() => throw new InvalidOperationException("Ran without impersonation");
+    }
+
+    /// <summary>
+    /// Its Greeted event is inherited from ProxyPlugin.
+    /// </summary>
+    public class DerivedProxyPlugin : ProxyPlugin
+    {
     }
 
     public class PublishingProxyTests
@@ -135,6 +145,31 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
             Assert.Equal((0, 1), (disposedEvents, keptEvents));
             Assert.NotSame(disposed, generator.CreateInstance(agent, new TestCallerContext()));
             Assert.Throws<InvalidCastException>(() => Generator(new object(), elevatedPublisher: false));
+        }
+
+        [Fact]
+        public async Task AgentAskingTwiceAtOnceGetsOneProxyAndItsDisposeUnwiresAnInheritedEvent()
+        {
+            var plugin = new DerivedProxyPlugin();
+            var generator = Generator(plugin, elevatedPublisher: false);
+            int forwarded = 0;
+
+            for (int round = 0; round < 20; round++)
+            {
+                var agent = Agent("a" + round, false);
+                var start = new Barrier(2);
+                var proxies = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Task.Run(() =>
+                {
+                    start.SignalAndWait();
+                    return generator.CreateInstance(agent, new TestCallerContext());
+                })));
+                Assert.Same(proxies[0], proxies[1]);
+                ((IProxyGreeter)proxies[0]).Greeted += (s, e) => forwarded++;
+                ((IDisposable)proxies[0]).Dispose();
+            }
+            plugin.Greet("x");
+
+            Assert.Equal(0, forwarded);
         }
     }
 }
