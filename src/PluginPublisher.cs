@@ -48,9 +48,10 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             _PluginManagement = pluginManagement;
             _Logger = logger;
 
-            // Starts unsignalled, so no publishing happens until the RPC system or a config update
-            // raises a signal.
-            _FandPThreadTrigger = new AutoResetEvent(false);
+            // Starts signalled, so a first pass runs at once for an RPC system that is already
+            // available; without it that pass is skipped, and the RPC system or a config update
+            // raises the next signal.
+            _FandPThreadTrigger = new AutoResetEvent(true);
 
             _Agent.AgentNotificationsEventHandler += OnAgentNotificationsEventHandler;
             this._PluginManagement.RpcSystemAvailableEvent += this.OnRpcSystemAvailableEvent;
@@ -221,9 +222,9 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                     this._PluginManagement.RpcSystemAvailableEvent -= this.OnRpcSystemAvailableEvent;
                     this._abort = true;
                     this._FandPThreadTrigger.Set();
-                    // Waits at most 100 ms. A pass that is still publishing may outlive Dispose,
-                    // and it may then read the fields that are nulled below.
-                    this._fAndPThread.Join(100);
+                    // Waits for a pass that is still publishing, so it does not read the fields
+                    // that are nulled below.
+                    this._fAndPThread.Join();
                     this._fAndPThread = null;
                     this._FandPThreadTrigger.Dispose();
                     this._Agent = null;

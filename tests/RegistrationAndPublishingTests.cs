@@ -169,6 +169,12 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
             agent.Config.PluginsToPublish.Add(unlisted.Id);
             agent.Host.RaiseAgentNotification(AgentNotification.AgentConfigUpdated);
             WaitFor(() => Server.Find(unlisted.Id) != null, "the newly listed plugin to be published");
+
+            var late = new LegacyPlugin();
+            agent.Config.PluginsToPublish.Add(late.Id);
+            agent.Host.PluginManager.AddPlugin(late);
+            using var latePublisher = new PluginPublisher(agent.Host, agent.Management, agent.Log);
+            WaitFor(() => Server.Find(late.Id) != null, "a publisher made once RPC is up to publish");
         }
 
         [Fact]
