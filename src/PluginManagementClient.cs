@@ -177,6 +177,22 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                     catch (Exception ex)
                     {
                         _Logger?.Error(ex, $"{_AgentDeets.Name} - ConnectAndRegister");
+                        if (!Registered)
+                        {
+                            // As after an incompatible registration, disposing the RPC connection
+                            // schedules the next attempt; a failed connect is retried after the
+                            // delay the connect loop uses.
+                            if (_rpcToUnifyingAgent != null)
+                            {
+                                _rpcToUnifyingAgent.Dispose();
+                            }
+                            else
+                            {
+                                Task.Delay(_veryShortDisconnectDelay, _pluginDisposalCancellationSource.Token)
+                                    .ContinueWith(antescedent => ConnectAndRegister(), _pluginDisposalCancellationSource.Token,
+                                                  TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
+                            }
+                        }
                     }
                 });
         }
@@ -291,7 +307,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
 
             try
             {
-                EventWaitHandle eventWaitHandle = NamedManualResetEventWaitHandle.GetNamedManualResetEventWaitHandle(_EventName, out bool created, _Logger);
+                using EventWaitHandle eventWaitHandle = NamedManualResetEventWaitHandle.GetNamedManualResetEventWaitHandle(_EventName, out bool created, _Logger);
 
                 if (eventWaitHandle != null)
                 {

@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Interfaces;
+using Torritix.Client.Framework.Security;
+using Torritix.RPC.Transport;
+using Torritix.RPC.Transport.Security;
 using Torritix.UnifiedAgent.RemotePlugin.Interfaces;
+using StreamJsonRpc;
 using Xunit;
 
 namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
@@ -175,6 +180,34 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
             agent.Host.PluginManager.AddPlugin(late);
             using var latePublisher = new PluginPublisher(agent.Host, agent.Management, agent.Log);
             WaitFor(() => Server.Find(late.Id) != null, "a publisher made once RPC is up to publish");
+        }
+
+        [Fact]
+        public void AgentWhoseRegistrationFailsConnectsAndRegistersAgain()
+        {
+            Server.Stop();
+            JsonRpc refusing = null;
+            using var refusingServer = new PipeServer(ElevatedPipeName, new PipeSecuritySettings(new PeAuthenticodeVerifier(), null,
+                NamedPipeTransportSecurity.ElevatedClientElevatedServer, new ProcessContext(true, true)), new TraceSource("Refusing"), -1);
+            refusingServer.NewConnectionEvent += (sender, connection) =>
+            {
+                refusing = JsonRpcFactories.CreateManagementRpc(connection.Stream.FullDuplexStream, ServerLog);
+                refusing.AddLocalRpcMethod("IRemoteManagement:RegisterSubAgentAsync", new Func<AgentDeets, Task>(deets =>
+                {
+                    // The real server takes the pipe over; this connection stays open.
+                    refusingServer.Stop();
+                    Server.Start();
+                    throw new InvalidOperationException("Registration refused.");
+                }));
+                refusing.StartListening();
+            };
+            refusingServer.Start();
+            var agent = AddAgent(start: false, name: "Refused");
+
+            agent.Start();
+
+            WaitFor(() => agent.Registrations == 1 && SessionOf(agent) != null, "the agent to register after the refusal");
+            refusing.Dispose();
         }
 
         [Fact]
