@@ -90,8 +90,8 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             PipeSecurity elevatedPipeSecurity = PipeSecuritySettings.CreateElevatedPipeSecurity();
             PipeSecurity unelevatedPipeSecurity = PipeSecuritySettings.CreateUnelevatedPipeSecurity();
 
-            // Both pipe settings use the same process validation rule type and differ only in pipe
-            // ACL and validation context.
+            // The elevated pipe uses the elevated-client rule and the unelevated pipe the
+            // untrusted-client rule; they also differ in pipe ACL and validation context.
             var elevatedPipeSecuritySettings = new PipeSecuritySettings(
                 signingVerifier: peAuthenticodeVerifier,
                 pipeSecurity: elevatedPipeSecurity,
@@ -101,7 +101,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             var unelevatedPipeSecuritySettings = new PipeSecuritySettings(
                 signingVerifier: peAuthenticodeVerifier,
                 pipeSecurity: unelevatedPipeSecurity,
-                processValidationRuleType: NamedPipeTransportSecurity.ElevatedClientElevatedServer,
+                processValidationRuleType: NamedPipeTransportSecurity.UntrustedClientRequired,
                 validationContext: unelevatedValidationContext);
 
             // Missing log settings leave RPC logging off.
