@@ -97,7 +97,8 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             Task.Run(async () =>
             {
                 // Exit cancels this token. ThrowIfCancellationRequested then ends the loop between
-                // interfaces, and the OperationCanceledException lands in the general catch below.
+                // interfaces, and the OperationCanceledException queues nothing, as the state has
+                // been left and a trigger would reach the next one.
                 CancellationToken cancellationToken = _SetupRpCancellationTokenSource.Token;
                 try
                 {
@@ -186,7 +187,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                                 object specializedDynamicProxy = null;
                                 try
                                 {
-                                    specializedDynamicProxy = await RemotePluginManager.GetInterfaceAsync(exposedInterface, CurrentPluginInfo);
+                                    specializedDynamicProxy = await RemotePluginManager.GetInterfaceAsync(subInterface, CurrentPluginInfo);
                                 }
                                 catch (DynamicInterfaceProxyException)
                                 {
@@ -219,6 +220,10 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                 {
                     _Log?.Info($"WireDynamicProxyToPluginOnEntry - Looks like the RPC was lost...");
                     QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.RemotePluginNotAvailable);
+                }
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                {
+                    _Log?.Info($"WireDynamicProxyToPluginOnEntry - Wiring was cancelled as the state was left.");
                 }
                 catch (Exception e)
                 {
@@ -289,19 +294,26 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                 return;
             }
             // The availability check runs off the state machine thread; its result queues either
-            // ReconnectToPeer or RemotePluginNotAvailable.
+            // ReconnectToPeer or RemotePluginNotAvailable, as does a check that fails.
             Task.Run(async () =>
             {
-                if (await RemotePluginManager.IsPluginAvailableAsync(_PluginId))
+                try
                 {
-                    // Publisher should reconnect to the subscriber
-                    QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.ReconnectToPeer);
+                    if (await RemotePluginManager.IsPluginAvailableAsync(_PluginId))
+                    {
+                        // Publisher should reconnect to the subscriber
+                        QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.ReconnectToPeer);
+                    }
+                    else
+                    {
+                        QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.RemotePluginNotAvailable);
+                    }
                 }
-                else
+                catch (Exception e)
                 {
+                    _Log?.Error($"PeerConnectionLostOnEntry - Exception while checking the plugin's availability: {e}");
                     QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.RemotePluginNotAvailable);
                 }
-
             });
         }
 

@@ -587,6 +587,17 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                 return;
             }
             _Disposed = true;
+            // The manager outlives this plugin: its events must no longer reach the wait handles
+            // disposed below.
+            if (RemotePluginManager != null)
+            {
+                RemotePluginManager.RpcSystemAvailableEvent -= PluginManagement_OnRpcSystemAvailable;
+                RemotePluginManager.RpcSystemUnavailableEvent -= PluginManagement_OnRpcSystemUnavailable;
+                RemotePluginManager.RemotePluginPublishedEvent -= PluginManagement_OnRemotePluginPublished;
+                RemotePluginManager.RemotePluginLostEvent -= PluginManagement_OnRemotePluginLost;
+                RemotePluginManager.PeerConnectedEvent -= PluginManagement_OnPeerConnected;
+                RemotePluginManager.PeerDisconnectedEvent -= PluginManagement_OnPeerDisconnected;
+            }
             // Stops the thread before its wait handle is disposed on the next lines.
             OnStopPlugin();
             _OnStartPluginTrigger?.Dispose();

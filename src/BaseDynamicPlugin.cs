@@ -428,9 +428,8 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                     var inheritedInterfaceTypes = new HashSet<Type>();
                     foreach (Type pluginInterface in interfacesInObject)
                     {
-                        // Cancellation is checked once per interface. A cancelled loop ends in the
-                        // general catch and queues DynamicProxyWireUpFailure, which is unhandled
-                        // once the state has been left.
+                        // Cancellation is checked once per interface. A cancelled loop queues
+                        // nothing, as the state has been left and a trigger would reach the next one.
                         token.ThrowIfCancellationRequested();
                         object dynamicProxy = null;
                         try
@@ -570,6 +569,10 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                     _Log?.Info("WireDynamicProxyToPluginOnEntry - Looks like the RPC was lost...");
                     QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.RemotePluginNotAvailable);
                 }
+                catch (OperationCanceledException) when (token.IsCancellationRequested)
+                {
+                    _Log?.Info("WireDynamicProxyToPluginOnEntry - Wiring was cancelled as the state was left.");
+                }
                 catch (Exception e)
                 {
                     _Log?.Error("WireDynamicProxyToPluginOnEntry - Unexpected exception while trying to wire up Dynamic Plugin!!");
@@ -628,16 +631,24 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                 return;
             }
 
-            // An exception from IsPluginAvailableAsync is not caught here. No trigger is queued,
-            // and the machine stays in PeerConnectionLost.
+            // A failed availability query counts as not available, so the machine does not stay
+            // in PeerConnectionLost.
             Task.Run(async () =>
             {
-                if (await RemotePluginManager.IsPluginAvailableAsync(_PluginId))
+                try
                 {
-                    QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.ReconnectToPeer);
+                    if (await RemotePluginManager.IsPluginAvailableAsync(_PluginId))
+                    {
+                        QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.ReconnectToPeer);
+                    }
+                    else
+                    {
+                        QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.RemotePluginNotAvailable);
+                    }
                 }
-                else
+                catch (Exception e)
                 {
+                    _Log?.Error($"{nameof(PeerConnectionLostOnEntry)} - Exception while checking the plugin's availability: {e}");
                     QueueTrigger(DynamicPluginStateMachineDefinitions.Triggers.RemotePluginNotAvailable);
                 }
             });
@@ -914,6 +925,17 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             }
 
             _Disposed = true;
+            // The manager outlives this plugin: its events must no longer reach the wait handles
+            // disposed below.
+            if (RemotePluginManager != null)
+            {
+                RemotePluginManager.RpcSystemAvailableEvent -= PluginManagement_OnRpcSystemAvailable;
+                RemotePluginManager.RpcSystemUnavailableEvent -= PluginManagement_OnRpcSystemUnavailable;
+                RemotePluginManager.RemotePluginPublishedEvent -= PluginManagement_OnRemotePluginPublished;
+                RemotePluginManager.RemotePluginLostEvent -= PluginManagement_OnRemotePluginLost;
+                RemotePluginManager.PeerConnectedEvent -= PluginManagement_OnPeerConnected;
+                RemotePluginManager.PeerDisconnectedEvent -= PluginManagement_OnPeerDisconnected;
+            }
             OnStopPlugin();
             _OnStartPluginTrigger?.Dispose();
             _StateMachineTrigger?.Dispose();

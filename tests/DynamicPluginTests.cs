@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
@@ -74,6 +75,43 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
         }
     }
 
+    /// <summary>
+    /// A host's management that forwards to an agent's, but whose plugin availability query can be
+    /// made to fail, and whose PeerDisconnectedEvent the test can raise.
+    /// </summary>
+    public class FlakyManagement : DispatchProxy
+    {
+        public IPluginManagement Inner { get; set; }
+
+        public bool AvailabilityFails { get; set; }
+
+        public EventHandler<AgentDeets> PeerDisconnected { get; private set; }
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            if (AvailabilityFails && method.Name == nameof(IPluginManagement.IsPluginAvailableAsync))
+                throw new InvalidOperationException("RPC API not available until client is registered with manager.");
+            if (method.Name == "add_" + nameof(IPluginManagement.PeerDisconnectedEvent))
+                PeerDisconnected += (EventHandler<AgentDeets>)args[0];
+            if (method.Name == "remove_" + nameof(IPluginManagement.PeerDisconnectedEvent))
+                PeerDisconnected -= (EventHandler<AgentDeets>)args[0];
+            try
+            {
+                return method.Invoke(Inner, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Throw(e.InnerException);
+                throw;
+            }
+        }
+    }
+
+    public class FlakyAccessor : RemoteManagementAccessor, IRemotePluginManager
+    {
+        public FlakyAccessor(IPluginManagement management) => PluginManagement = management;
+    }
+
     public class DynamicPluginTests : AgentBench
     {
         private static readonly Guid Id = Guid.Parse(CounterPlugin.Id);
@@ -138,6 +176,33 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common.Tests
             Publish();
             WaitFor(() => State(plugin) == nameof(States.Running), "the plugin to run again");
             Assert.Equal(4, await ((ICounter)plugin).CountAsync(4));
+        }
+
+        [Fact]
+        public async Task PeerLostWhileAvailabilityCannotBeAskedLeadsToWaitingAndDisposedPluginsLeaveTheManager()
+        {
+            var publisher = Publish();
+            var asker = AddAgent(name: "Asker");
+            var type = (await asker.Host.PluginManager.GetPluginAsync(Id)).GetType();
+            var management = DispatchProxy.Create<IPluginManagement, FlakyManagement>();
+            var flaky = (FlakyManagement)(object)management;
+            flaky.Inner = asker.Management;
+            var host = new Agent(Path.GetTempPath(), @"SOFTWARE\Tests\" + Guid.NewGuid(), new UnifiedAgentConfig { WaitTimeForDynamicPluginStart = 10 });
+            host.PluginManager.AddPlugin(new FlakyAccessor(management));
+            var generated = (BaseDynamicAgentPlugin)Activator.CreateInstance(type, host);
+            var handWritten = new HandWrittenCounter(host);
+            generated.OnStartPlugin();
+            handWritten.OnStartPlugin();
+            Assert.Equal((nameof(States.Running), nameof(States.Running)), (State(generated), State(handWritten)));
+
+            flaky.AvailabilityFails = true;
+            flaky.PeerDisconnected(this, publisher.Deets);
+
+            WaitFor(() => State(generated) == nameof(States.WaitingForRemotePlugins) && State(handWritten) == nameof(States.WaitingForRemotePlugins),
+                "both plugins to wait for their remote plugin");
+            generated.Dispose();
+            handWritten.Dispose();
+            Assert.Null(flaky.PeerDisconnected);
         }
 
         [Fact]
