@@ -294,11 +294,12 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
         internal void DisconnectPeer(AgentDeets deets)
         {
             _Logger.Info("Disconnecting Peer: " + deets.Name);
-            // Matches with Equals, whereas the other lookups use ==. The event is raised whether
-            // or not the peer had been published.
+            // Matches with Equals, whereas the other lookups use ==; a peer not yet registered has
+            // no deets and does not match. The event is raised whether or not the peer had been
+            // published.
             foreach (PeerInstance peerInstance in _peerInstances)
             {
-                if (peerInstance.PeerAgentDeets.Equals(deets))
+                if (deets.Equals(peerInstance.PeerAgentDeets))
                 {
                     peerInstance.Dispose();
                     PeerDisconnectedEvent?.Invoke(this, peerInstance.PeerAgentDeets);
