@@ -84,8 +84,9 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
             if (!e.ChangedPlugins.OfType<T>().Any())
                 return;
 
-            // Find all Plugins that are of type T and not in AssemblyBuilder (i.e., project which refers to DEAPI nuget)
-            var publishingPlugins = (from p in e.ChangedPlugins.OfType<T>() where p.GetType().Assembly.IsDynamic == false select p).ToList();
+            // Find all Plugins that are of type T and not in AssemblyBuilder (i.e., project which refers to DEAPI nuget),
+            // nor loaded from a saved one, which has no file location
+            var publishingPlugins = (from p in e.ChangedPlugins.OfType<T>() where p.GetType().Assembly.IsDynamic == false && p.GetType().Assembly.Location != string.Empty select p).ToList();
 
             // Fire-and-forget. Each publish runs independently and catches its own exceptions, so
             // one failing plugin doesn't stop the others and nothing is awaited on the event
@@ -170,8 +171,8 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                         // Don't care if the Descriptor attribute can't be parsed.
                     }
                 }
-                // Assembly.Location is empty for assemblies loaded without a file path. Dynamic
-                // assemblies are filtered out earlier.
+                // Assembly.Location is empty for assemblies loaded without a file path. Those and
+                // dynamic assemblies are filtered out earlier.
                 var fileVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(pluginType.Assembly.Location).FileVersion;
                 pInfo.FileVersion = fileVersion;
 
@@ -361,7 +362,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                 if (!pluginsOfTypeT.Any())
                     return;
 
-                pluginsOfTypeT = (from p in pluginsOfTypeT where p.GetType().Assembly.IsDynamic == false select p).ToList();
+                pluginsOfTypeT = (from p in pluginsOfTypeT where p.GetType().Assembly.IsDynamic == false && p.GetType().Assembly.Location != string.Empty select p).ToList();
                 pluginsOfTypeT.ForEach(x => { _ = PublishFoundPluginAsync(x); }) ;
 
             }
