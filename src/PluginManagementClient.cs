@@ -177,21 +177,11 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                     catch (Exception ex)
                     {
                         _Logger?.Error(ex, $"{_AgentDeets.Name} - ConnectAndRegister");
+                        // As after an incompatible registration, disposing the RPC connection raises
+                        // Disconnected, which schedules the next attempt.
                         if (!Registered)
                         {
-                            // As after an incompatible registration, disposing the RPC connection
-                            // schedules the next attempt; a failed connect is retried after the
-                            // delay the connect loop uses.
-                            if (_rpcToUnifyingAgent != null)
-                            {
-                                _rpcToUnifyingAgent.Dispose();
-                            }
-                            else
-                            {
-                                Task.Delay(_veryShortDisconnectDelay, _pluginDisposalCancellationSource.Token)
-                                    .ContinueWith(antescedent => ConnectAndRegister(), _pluginDisposalCancellationSource.Token,
-                                                  TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
-                            }
+                            _rpcToUnifyingAgent?.Dispose();
                         }
                     }
                 });
@@ -242,6 +232,11 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Common
                 }
                 catch (RPC.Transport.Exceptions.ServerNotAvailableException)
                 {
+                    delay = _veryShortDisconnectDelay;
+                }
+                catch (Exception ex)
+                {
+                    _Logger?.Error(ex, $"{_AgentDeets.Name} - ConnectToManagerAsync");
                     delay = _veryShortDisconnectDelay;
                 }
             } while (stream == null && !cancellationToken.IsCancellationRequested);
